@@ -229,17 +229,17 @@ namespace com.bratanix.ZaltalinControls
                     Dictionary<int, List<String>> ht = new Dictionary<int, List<string>>();
                     List<string> hl = null;
                     curTagList = flex.GetElementsByTagName(flpart);
-                    if (this.stage == FlexStage.Line)
-                    {
-                        if ((curTagList[0].Attributes.Count > 0) && (curTagList[0].Attributes["max"] != null))
-                            Int32.TryParse(curTagList[0].Attributes["max"].Value.Trim(), out this.MaxItems);
-                        if (this.MaxItems < 0) this.MaxItems = 0;
-                    }
                     // Runs only when the section tag is absent, because && short-circuits.
                     if (((curTagList == null) || (curTagList.Count == 0)) && (ShouldContinueOnEmptyNL(flex, pf)))
                     {
                         this.stage = (FlexStage)(((int)this.stage) + 1);
                         continue;
+                    }
+                    if (this.stage == FlexStage.Line)
+                    {
+                        if ((curTagList[0].Attributes.Count > 0) && (curTagList[0].Attributes["max"] != null))
+                            Int32.TryParse(curTagList[0].Attributes["max"].Value.Trim(), out this.MaxItems);
+                        if (this.MaxItems < 0) this.MaxItems = 0;
                     }
 
                     ProcessFixedLines(ht, out hl);
@@ -277,12 +277,14 @@ namespace com.bratanix.ZaltalinControls
                         }
                         else if (this.stage == FlexStage.Footer)
                         {
+                            hl = ht[0];
                             l = ht[this.fi.FooterCase];
                             if ((this.fi.FooterCase != 0) && (l != null))
                                 hl.AddRange(l);
                         }
                         else //FlexStage.ReportFooter
                         {
+                            hl = ht[0];
                             l = ht[this.fi.ReportFooterCase];
                             if ((this.fi.ReportFooterCase != 0) && (l != null))
                                 hl.AddRange(l);
@@ -292,12 +294,21 @@ namespace com.bratanix.ZaltalinControls
                         ReplaceVariables(data, hl, outl);
                         ReplaceLiterals(hl, outl);
                         if (this.stage != FlexStage.Line) CurLine += hl.Count;
-                        else foreach (List<string> ong in outl)
+                        else
+                        {
+                            foreach (List<string> ong in outl)
                                 CurLine += ong.Count;
+                            // List mode moves its window on once every field spec has filled it.
+                            this.PgStartIdx += outl.Count;
+                            this.IsLastPage = this.PgStartIdx >= this.TotalLines;
+                        }
                     }
 
                     if (this.stage == FlexStage.Line)
                     {
+                        // E.g. 25 items with max 10 → 3 pages. With no max, all items stand on one
+                        // page.
+                        this.TotalPages = (this.MaxItems > 0) ? (int)Math.Ceiling((double)(this.TotalLines) / (double)(this.MaxItems)) : 1;
                         int cnt = 0;
                         // The number of lines in one item block is taken from the first item. It
                         // is used to fill unused item slots with blank blocks. With max 10 and 7
@@ -389,11 +400,10 @@ namespace com.bratanix.ZaltalinControls
                 if (this.LinesNL != null)
                 {
                     this.TotalLines = this.LinesNL.Count;
-                    // E.g. 25 items with max 10 → 3 pages.
-                    this.TotalPages = (int)Math.Ceiling((double)(this.TotalLines) / (double)(this.MaxItems));
                 }
             }
 
+            if (outl == null) outl = new List<List<string>>();
             if (this.LinesNL != null)
             {
                 // Window of items for this page: PgStartIdx up to max items further on, or all
@@ -420,7 +430,6 @@ namespace com.bratanix.ZaltalinControls
                                 if ((ng_Case < 0) || (ng_Case > 99)) ng_Case = 0;
                             }
                         }
-                        if (outl == null) outl = new List<List<string>>();
                         List<String> dgs = ((ht.ContainsKey(ng_Case)) ? ht[ng_Case] : null);
                         List<String> abc = new List<string>();
                         if (dgs != null) abc.InsertRange(0, dgs);
@@ -478,9 +487,9 @@ namespace com.bratanix.ZaltalinControls
                     {
                         List<XmlNode> xl = this.FilterElements(xd, x.field);
                         // Each field list is indexed by the item's position in the key list, so
-                        // the lists must run parallel to it. A list shorter than the items built
-                        // so far on this page is skipped.
-                        if ((xl == null) || (xl.Count < outl.Count))
+                        // the lists must run parallel to it. A list too short to reach this item
+                        // is skipped.
+                        if ((xl == null) || (xl.Count <= x1))
                             continue;
                         dnli = xl[x1];
                         this.AccumulatorAdd(x, dnli);
@@ -1056,12 +1065,11 @@ namespace com.bratanix.ZaltalinControls
                     }
                     else //flex-line
                     {
-                        int max = this.PgStartIdx + ((this.MaxItems > 0) ? this.MaxItems : 0);
-                        if (max > num)
-                        {
-                            max = num;
-                            this.IsLastPage = true;
-                        }
+                        // Window of items for this page: PgStartIdx up to max items further on,
+                        // or all items when there is no cap. The longest list sets the item count.
+                        int max = (this.MaxItems > 0) ? (this.PgStartIdx + this.MaxItems) : num;
+                        if (max > num) max = num;
+                        if (num > this.TotalLines) this.TotalLines = num;
                         // One copy of the section lines per item in the window. The first field
                         // spec to run sets how many there are.
                         int xx = outl.Count;
