@@ -308,7 +308,8 @@ namespace com.bratanix.ZaltalinControls
                     {
                         // E.g. 25 items with max 10 → 3 pages. With no max, all items stand on one
                         // page.
-                        this.TotalPages = (this.MaxItems > 0) ? (int)Math.Ceiling((double)(this.TotalLines) / (double)(this.MaxItems)) : 1;
+                        this.TotalPages = (this.MaxItems > 0)
+                            ? (int)Math.Ceiling((double)(this.TotalLines) / (double)(this.MaxItems)) : 1;
                         int cnt = 0;
                         // The number of lines in one item block is taken from the first item. It
                         // is used to fill unused item slots with blank blocks. With max 10 and 7

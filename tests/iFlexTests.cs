@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using com.bratanix.ZaltalinControls;
 using Xunit;
 
-public class iFlexTests
+public class iFlexTests : IDisposable
 {
     private static readonly Encoding Greek = Encoding.GetEncoding(1253);
     private readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -14,6 +14,11 @@ public class iFlexTests
     public iFlexTests()
     {
         Directory.CreateDirectory(dir);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(dir, true);
     }
 
     private string Write(string name, string text)
@@ -51,14 +56,11 @@ public class iFlexTests
         "<Items><Item><Name>a</Name><Qty>1</Qty></Item><Item><Name>b</Name><Qty>2</Qty></Item>" +
         "<Item><Name>c</Name><Qty>3</Qty></Item></Items>";
 
-    private static readonly string ItemSpecs =
-        S("Item/Name", 1, 4) + S("Item/Qty", 5, 3, "<NUM>1</NUM><ACCIDX>1</ACCIDX>");
-
     private static readonly string PagedTemplate =
         "<flex pagelines=\"6\">" +
         "<reportheader><fixedlines>REPORT</fixedlines></reportheader>" +
         "<header><fixedlines>PAGE</fixedlines>" + S("##PAGE", 6, 2, "<NUM>1</NUM>") + "</header>" +
-        "<line max=\"2\">" + ItemSpecs + "</line>" +
+        "<line max=\"2\">" + S("Item/Name", 1, 4) + S("Item/Qty", 5, 3, "<NUM>1</NUM><ACCIDX>1</ACCIDX>") + "</line>" +
         "<footer><fixedlines>SUB</fixedlines>" + S("##ACC1", 5, 3, "<NUM>1</NUM>") + "</footer>" +
         "<reportfooter><fixedlines>TOT</fixedlines>" + S("##ACC1", 5, 3, "<NUM>1</NUM>") +
         S("##TOTALPAGES", 9, 1, "<NUM>1</NUM>") + "</reportfooter>" +
