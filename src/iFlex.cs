@@ -1067,7 +1067,7 @@ namespace com.bratanix.ZaltalinControls
                     else //flex-line
                     {
                         // Window of items for this page: PgStartIdx up to max items further on,
-                        // or all items when there is no cap. The longest list sets the item count.
+                        // or all items when there is no cap. The longest list sets TotalLines.
                         int max = (this.MaxItems > 0) ? (this.PgStartIdx + this.MaxItems) : num;
                         if (max > num) max = num;
                         if (num > this.TotalLines) this.TotalLines = num;
