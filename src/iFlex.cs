@@ -203,8 +203,8 @@ namespace com.bratanix.ZaltalinControls
                     if (flex.DocumentElement != null &&
                         flex.DocumentElement.Attributes.Count > 0 &&
                         flex.DocumentElement.Attributes["pagelines"] != null &&
-                        Int32.TryParse(flex.DocumentElement.Attributes["pagelines"].Value, out this.PageLines) &&
-                        this.PageLines < 0)
+                        (!Int32.TryParse(flex.DocumentElement.Attributes["pagelines"].Value, out this.PageLines) ||
+                        this.PageLines < 0))
                     {
                         this.PageLines = DEF_PAGELINES;
                     }
