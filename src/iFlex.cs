@@ -43,8 +43,8 @@ namespace com.bratanix.ZaltalinControls
         private XmlNodeList curTagList;
         private string FCodesFile;
 
-        private readonly string aps = (System.Globalization.CultureInfo.CurrentCulture).NumberFormat.NumberDecimalSeparator;
-        private readonly string ins = (System.Globalization.CultureInfo.InvariantCulture).NumberFormat.NumberDecimalSeparator;
+        private readonly string currentDecimalSeparator = (System.Globalization.CultureInfo.CurrentCulture).NumberFormat.NumberDecimalSeparator;
+        private readonly string invariantDecimalSeparator = (System.Globalization.CultureInfo.InvariantCulture).NumberFormat.NumberDecimalSeparator;
 
         #endregion
 
@@ -134,8 +134,8 @@ namespace com.bratanix.ZaltalinControls
                                     // value, 0–255.
                                     string[] b = xb.Value.Split(charsToTrim);
                                     StringBuilder sb = new StringBuilder();
-                                    foreach (String sgh in b)
-                                        sb.Append(Convert.ToChar(Convert.ToByte(sgh)));
+                                    foreach (String byteText in b)
+                                        sb.Append(Convert.ToChar(Convert.ToByte(byteText)));
                                     EscTable.Add(ix, sb.ToString());
                                 }
                             }
@@ -296,8 +296,8 @@ namespace com.bratanix.ZaltalinControls
                         if (this.stage != FlexStage.Line) CurLine += hl.Count;
                         else
                         {
-                            foreach (List<string> ong in outl)
-                                CurLine += ong.Count;
+                            foreach (List<string> itemLines in outl)
+                                CurLine += itemLines.Count;
                             // List mode moves its window on once every field spec has filled it.
                             this.PgStartIdx += outl.Count;
                             this.IsLastPage = this.PgStartIdx >= this.TotalLines;
@@ -314,10 +314,10 @@ namespace com.bratanix.ZaltalinControls
                         // The number of lines in one item block is taken from the first item. It
                         // is used to fill unused item slots with blank blocks. With max 10 and 7
                         // items of 2 lines, 3 × 2 = 6 blank lines are written.
-                        int xxx = ((outl.Count > 0) && (outl[0].Count > 0)) ? outl[0].Count : 1;
-                        foreach (List<String> abc in outl)
+                        int linesPerItem = ((outl.Count > 0) && (outl[0].Count > 0)) ? outl[0].Count : 1;
+                        foreach (List<String> itemLines in outl)
                         {
-                            this.PrintListToFile(abc, pf);
+                            this.PrintListToFile(itemLines, pf);
                             cnt++;
                         }
 
@@ -325,7 +325,7 @@ namespace com.bratanix.ZaltalinControls
                         {
                             int x = this.MaxItems - cnt;
                             for (int k = 0; k < x; k++)
-                                for (int kk = 0; kk < xxx; kk++)
+                                for (int kk = 0; kk < linesPerItem; kk++)
                                 {
                                     pf.WriteLine();
                                     CurLine++;
@@ -417,34 +417,34 @@ namespace com.bratanix.ZaltalinControls
                 }
                 for (int k = this.PgStartIdx; k < y; k++)
                 {
-                    int ng_Case = 0;
+                    int itemCase = 0;
                     this.ProcessedLines++;
-                    XmlNode ong = this.LinesNL[k];
-                    if (ong != null)
+                    XmlNode item = this.LinesNL[k];
+                    if (item != null)
                     {
-                        if (ong.Attributes.Count > 0)
+                        if (item.Attributes.Count > 0)
                         {
-                            XmlAttribute cs = ong.Attributes["case"];
-                            if ((cs != null) && (Int32.TryParse(cs.Value.Trim(), out ng_Case)))
+                            XmlAttribute cs = item.Attributes["case"];
+                            if ((cs != null) && (Int32.TryParse(cs.Value.Trim(), out itemCase)))
                             {
                                 // A case outside 0–99 falls back to 0.
-                                if ((ng_Case < 0) || (ng_Case > 99)) ng_Case = 0;
+                                if ((itemCase < 0) || (itemCase > 99)) itemCase = 0;
                             }
                         }
-                        List<String> dgs = ((ht.ContainsKey(ng_Case)) ? ht[ng_Case] : null);
-                        List<String> abc = new List<string>();
-                        if (dgs != null) abc.InsertRange(0, dgs);
+                        List<String> caseLines = ((ht.ContainsKey(itemCase)) ? ht[itemCase] : null);
+                        List<String> itemLines = new List<string>();
+                        if (caseLines != null) itemLines.InsertRange(0, caseLines);
                         else
                         {
                             // An item whose case has no block uses case 0, which then must exist.
-                            dgs = ht[0];
-                            abc.InsertRange(0, ((dgs == null) ? new List<string>() : dgs));
+                            caseLines = ht[0];
+                            itemLines.InsertRange(0, ((caseLines == null) ? new List<string>() : caseLines));
                         }
-                        outl.Add(abc);
+                        outl.Add(itemLines);
                         // Variables are applied before literals, so a literal overlapping a field
                         // overwrites it.
-                        ReplaceNewCaseLineVariables(k, xd, outl, ng_Case);
-                        ReplaceNewCaseLineLiterals(outl, ng_Case);
+                        ReplaceNewCaseLineVariables(k, xd, outl, itemCase);
+                        ReplaceNewCaseLineLiterals(outl, itemCase);
                         CurLine += outl[outl.Count - 1].Count;
                     }
                 }
@@ -469,7 +469,7 @@ namespace com.bratanix.ZaltalinControls
             }
         }
 
-        private void ReplaceNewCaseLineVariables(int x1, XmlDocument xd, List<List<string>> outl, int ccase)
+        private void ReplaceNewCaseLineVariables(int itemIndex, XmlDocument xd, List<List<string>> outl, int ccase)
         {
 
             int cnt = this.curTagList[0].ChildNodes.Count;
@@ -483,19 +483,19 @@ namespace com.bratanix.ZaltalinControls
                     if ((x.@case != ccase) && (x.@case != 0)) continue;
                     if (x.literal) continue;
 
-                    XmlNode dnli = null;
+                    XmlNode dataNode = null;
                     if (IsAccumulator(x) == 0)
                     {
                         List<XmlNode> xl = this.FilterElements(xd, x.field);
                         // Each field list is indexed by the item's position in the key list, so
                         // the lists must run parallel to it. A list too short to reach this item
                         // is skipped.
-                        if ((xl == null) || (xl.Count <= x1))
+                        if ((xl == null) || (xl.Count <= itemIndex))
                             continue;
-                        dnli = xl[x1];
-                        this.AccumulatorAdd(x, dnli);
+                        dataNode = xl[itemIndex];
+                        this.AccumulatorAdd(x, dataNode);
                     }
-                    this.ReplaceVar(outl[outl.Count - 1], x, dnli, tab: 8);
+                    this.ReplaceVar(outl[outl.Count - 1], x, dataNode, tab: 8);
                 }
             }
         }
@@ -509,22 +509,22 @@ namespace com.bratanix.ZaltalinControls
                 XmlNode xn = this.curTagList[0].ChildNodes[k];
                 if (xn.Name == "fixedlines")
                 {
-                    int xint = 0;
+                    int blockCase = 0;
                     try
                     {
                         if (xn.Attributes.Count > 0)
-                            xint = Convert.ToInt32(xn.Attributes["case"].Value.Trim());
+                            blockCase = Convert.ToInt32(xn.Attributes["case"].Value.Trim());
                         // Blocks whose case is outside 0–99 are ignored. A block with attributes
                         // but no case attribute throws inside the try and keeps case 0.
-                        if ((xint < 0) || (xint > 99)) continue;
+                        if ((blockCase < 0) || (blockCase > 99)) continue;
                     }
                     catch { }
-                    if (!ht.ContainsKey(xint))
+                    if (!ht.ContainsKey(blockCase))
                     {
                         hl = new List<string>();
-                        ht.Add(xint, hl);
+                        ht.Add(blockCase, hl);
                     }
-                    else hl = ht[xint];
+                    else hl = ht[blockCase];
 
 
                     StringReader strr = new StringReader(xn.InnerText);
@@ -761,20 +761,20 @@ namespace com.bratanix.ZaltalinControls
 
         private string ReplaceDecimalSign(string num)
         {
-            if (this.aps == this.ins) return num;
+            if (this.currentDecimalSeparator == this.invariantDecimalSeparator) return num;
             // Data decimals use ".", and Convert.ToDecimal reads the current culture. In a culture
             // using ",", "12.50" becomes "12,50". Group separators are not touched.
-            return num.Replace(this.ins, this.aps);
+            return num.Replace(this.invariantDecimalSeparator, this.currentDecimalSeparator);
         }
 
-        private void AccumulatorAdd(iSpec sp, XmlNode dnli_xn)
+        private void AccumulatorAdd(iSpec sp, XmlNode dataNode)
         {
             // accIdx is 1-based, 1–30. Values that cannot be parsed are skipped.
             if (sp.num && (sp.accIdx >= 1) && (sp.accIdx <= this.accumulators.Length))
             {
                 try
                 {
-                    decimal num = Convert.ToDecimal(ReplaceDecimalSign(dnli_xn.InnerText));
+                    decimal num = Convert.ToDecimal(ReplaceDecimalSign(dataNode.InnerText));
                     if (sp.dec >= 0) num = Decimal.Round(num, sp.dec);
                     // Only line items are added, and accumulators reset only at the start of a
                     // run. A footer's ##ACCn therefore shows the running total up to that page.
@@ -853,13 +853,13 @@ namespace com.bratanix.ZaltalinControls
 
         private void ReplaceVar(List<string> l, iSpec sp, XmlNode n, uint tab)
         {
-            int ng_Acc = 0;
+            int accIndex = 0;
             if (tab == 0) tab = 8;
             this.ExpandAsNeeded(l, sp);
             if ((n == null) && (!sp.literal))
             {
-                ng_Acc = this.IsAccumulator(sp);
-                if (ng_Acc == 0)
+                accIndex = this.IsAccumulator(sp);
+                if (accIndex == 0)
                 {
                     // With no data node, only numeric "##" fields go on. ##PAGE and ##TOTALPAGES
                     // have values; any other name fails conversion and prints as 0. Text fields
@@ -894,8 +894,8 @@ namespace com.bratanix.ZaltalinControls
                 // blanked by the mask.
                 try
                 {
-                    if (ng_Acc > 0)
-                        nm = this.accumulators[ng_Acc - 1];
+                    if (accIndex > 0)
+                        nm = this.accumulators[accIndex - 1];
                     else if (sp.@field == "##PAGE") nm = this.CurPage;
                     else if (sp.@field == "##TOTALPAGES") nm = this.TotalPages;
                     else
@@ -1050,17 +1050,17 @@ namespace com.bratanix.ZaltalinControls
                 {
                     if (this.stage != FlexStage.Line)
                     {
-                        int dgs;
+                        int nodeIndex;
                         // IDX is 1-based and picks the nth matching element; 0 picks the first. An
                         // IDX beyond the count leaves the field blank.
                         if ((sp.idx > 0) && (sp.idx <= num))
-                            dgs = sp.idx - 1;
+                            nodeIndex = sp.idx - 1;
                         else if ((sp.idx < 0) || (sp.idx > num))
-                            dgs = -1;
-                        else dgs = 0;
-                        if (dgs >= 0)
+                            nodeIndex = -1;
+                        else nodeIndex = 0;
+                        if (nodeIndex >= 0)
                         {
-                            this.ReplaceVar(hl, sp, xl[dgs], 8);
+                            this.ReplaceVar(hl, sp, xl[nodeIndex], 8);
                             return;
                         }
                     }
@@ -1172,8 +1172,8 @@ namespace com.bratanix.ZaltalinControls
                     }
                     else //flex-line
                     {
-                        foreach (List<string> abc in outl)
-                            ReplaceVar(abc, x, null, 8);
+                        foreach (List<string> itemLines in outl)
+                            ReplaceVar(itemLines, x, null, 8);
                     }
                 }
             }
