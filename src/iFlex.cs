@@ -43,8 +43,8 @@ namespace com.bratanix.ZaltalinControls
         private XmlNodeList curTagList;
         private string FCodesFile;
 
-        private readonly string currentDecimalSeparator = (System.Globalization.CultureInfo.CurrentCulture).NumberFormat.NumberDecimalSeparator;
-        private readonly string invariantDecimalSeparator = (System.Globalization.CultureInfo.InvariantCulture).NumberFormat.NumberDecimalSeparator;
+        private readonly string currentDecimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+        private readonly string invariantDecimalSeparator = System.Globalization.CultureInfo.InvariantCulture.NumberFormat.NumberDecimalSeparator;
 
         #endregion
 
@@ -225,14 +225,14 @@ namespace com.bratanix.ZaltalinControls
                     // each item picks its own case.
                     bool IsNotList = (this.stage == FlexStage.Line) && (!String.IsNullOrEmpty(this.fi.LineKeyField));
 
-                    //Dictionary with fixefines and respective lines
+                    //Dictionary with fixedlines and respective lines
                     Dictionary<int, List<String>> ht = new Dictionary<int, List<string>>();
                     List<string> hl = null;
                     curTagList = flex.GetElementsByTagName(flpart);
                     // Runs only when the section tag is absent, because && short-circuits.
                     if (((curTagList == null) || (curTagList.Count == 0)) && (ShouldContinueOnEmptyNL(flex, pf)))
                     {
-                        this.stage = (FlexStage)(((int)this.stage) + 1);
+                        this.stage++;
                         continue;
                     }
                     if (this.stage == FlexStage.Line)
@@ -282,7 +282,7 @@ namespace com.bratanix.ZaltalinControls
                             if ((this.fi.FooterCase != 0) && (l != null))
                                 hl.AddRange(l);
                         }
-                        else //FlexStage.ReportFooter
+                        else //FlexStage.RFooter
                         {
                             hl = ht[0];
                             l = ht[this.fi.ReportFooterCase];
@@ -309,7 +309,7 @@ namespace com.bratanix.ZaltalinControls
                         // E.g. 25 items with max 10 → 3 pages. With no max, all items stand on one
                         // page.
                         this.TotalPages = (this.MaxItems > 0)
-                            ? (int)Math.Ceiling((double)(this.TotalLines) / (double)(this.MaxItems)) : 1;
+                            ? (int)Math.Ceiling((double)this.TotalLines / this.MaxItems) : 1;
                         int cnt = 0;
                         // The number of lines in one item block is taken from the first item. It
                         // is used to fill unused item slots with blank blocks. With max 10 and 7
@@ -365,7 +365,7 @@ namespace com.bratanix.ZaltalinControls
                         this.CurPage++;
                     }
 
-                    this.stage = (FlexStage)(((int)this.stage) + 1);
+                    this.stage++;
                 }
                 pf.Flush();
                 pf.BaseStream.Position = 0;
@@ -745,8 +745,7 @@ namespace com.bratanix.ZaltalinControls
                 {
                     if (this.width == 0)
                         this.width = this.field.Length;
-                    if (this.idx != 0)
-                        this.idx = 0;
+                    this.idx = 0;
                 }
             }
             #endregion
@@ -864,11 +863,7 @@ namespace com.bratanix.ZaltalinControls
                     // With no data node, only numeric "##" fields go on. ##PAGE and ##TOTALPAGES
                     // have values; any other name fails conversion and prints as 0. Text fields
                     // leave the row unchanged.
-                    if (sp.@field.StartsWith("##") && sp.num)
-                    {
-                        n = null;
-                    }
-                    else
+                    if (!(sp.field.StartsWith("##") && sp.num))
                         return;
                 }
             }
@@ -896,8 +891,8 @@ namespace com.bratanix.ZaltalinControls
                 {
                     if (accIndex > 0)
                         nm = this.accumulators[accIndex - 1];
-                    else if (sp.@field == "##PAGE") nm = this.CurPage;
-                    else if (sp.@field == "##TOTALPAGES") nm = this.TotalPages;
+                    else if (sp.field == "##PAGE") nm = this.CurPage;
+                    else if (sp.field == "##TOTALPAGES") nm = this.TotalPages;
                     else
                         nm = Convert.ToDecimal(ReplaceDecimalSign(n.InnerText));
                     // iSpec clamps DEC to 0 or more, so values are always rounded, and the default
@@ -1037,7 +1032,7 @@ namespace com.bratanix.ZaltalinControls
 
         private void NotAccumulator(XmlDocument xd, List<string> hl, List<List<string>> outl, iSpec sp)
         {
-            if (sp.@field == "##PAGE" || sp.@field == "##TOTALPAGES")
+            if (sp.field == "##PAGE" || sp.field == "##TOTALPAGES")
             {
                 ReplaceVar(hl, sp, null, 8);
                 return;
@@ -1098,7 +1093,7 @@ namespace com.bratanix.ZaltalinControls
                     // A missing report footer is replaced by the page footer when one exists.
                     // curTagList now points at the footer tags, but the stage stays RFooter, so
                     // ReportFooterCase selects the blocks.
-                    this.curTagList = xf.GetElementsByTagName(this.FlexTags[3]);
+                    this.curTagList = xf.GetElementsByTagName(this.FlexTags[(int)FlexStage.Footer]);
                     if ((this.curTagList == null) || (this.curTagList.Count == 0))
                         todo = true;
                     break;
@@ -1206,7 +1201,7 @@ namespace com.bratanix.ZaltalinControls
                             this.ReplaceVar(hl, x, null, 8);
                         }
                     }
-                    else //NOT iaccumulator
+                    else //not an accumulator
                     {
                         this.NotAccumulator(xd, hl, outl, x);
                     }
